@@ -114,7 +114,7 @@ int main(int argc, char **argv)
         return 2;
     }
     if (id < 'A' || id > 'Z') {
-        fprintf(stderr, "emulator: no free session ID\n");
+        fprintf(stderr, "emulator: no session ID free, or the script's is in use\n");
         return 1;
     }
 
