@@ -104,8 +104,8 @@ static int send_keys(struct session *s, const unsigned char *k, int n)
 static int copy_ps(const struct session *s, unsigned char *d, int p, int n)
 {
     for (int i = 0; i < n; i++) {
-        int a = field_of(s, p + i);
         if (eab) {
+            int a = field_of(s, p + i);
             d[2 * i] = s->ps[p + i];
             d[2 * i + 1] = a < 0 ? 0 : s->attr[a];
         } else {
