@@ -174,28 +174,11 @@ namespace TorroTo.Emulation.Hllapi
         }
 
         /// <summary>
-        /// Tells whether the emulator has a session with this short name, through Query Sessions.
+        /// Tells whether the emulator has a session with this short name.
         /// </summary>
         internal static bool IsSessionUsed(char _id)
         {
-            // 12 bytes a session, 26 sessions at most.
-            ushort length = 312;
-            byte[] sessions = new byte[length];
-
-            if (winHllapi.QuerySessions(ref sessions, ref length) != StatusCode.Ok)
-            {
-                return false;
-            }
-
-            for (int i = 0; i < length; i++)
-            {
-                if (sessions[i * 12] == _id)
-                {
-                    return true;
-                }
-            }
-
-            return false;
+            return UsedSessionIds().IndexOf(_id) >= 0;
         }
 
         /// <summary>
@@ -203,15 +186,38 @@ namespace TorroTo.Emulation.Hllapi
         /// </summary>
         internal static char FindUnusedSessionId()
         {
+            string used = UsedSessionIds();
             for (char id = 'A'; id <= 'Z'; id++)
             {
-                if (!IsSessionUsed(id))
+                if (used.IndexOf(id) < 0)
                 {
                     return id;
                 }
             }
 
             return ' ';
+        }
+
+        /// <summary>
+        /// The short names of the emulator's sessions, through Query Sessions; empty when they can
+        /// not be read.
+        /// </summary>
+        private static string UsedSessionIds()
+        {
+            // 12 bytes a session, 26 sessions at most.
+            ushort length = 312;
+            byte[] sessions = new byte[length];
+            StringBuilder ids = new StringBuilder();
+
+            if (winHllapi.QuerySessions(ref sessions, ref length) == StatusCode.Ok)
+            {
+                for (int i = 0; i < length; i++)
+                {
+                    ids.Append((char)sessions[i * 12]);
+                }
+            }
+
+            return ids.ToString();
         }
 
         /// <summary>
