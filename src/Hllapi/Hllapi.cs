@@ -108,6 +108,7 @@ namespace TorroTo.Emulation.Hllapi
             // can go into the notification buffer.
             if (!Utility.GetByte(_session, out cRet))
             {
+                winHllapi.RestoreOptions();
                 throw new InvalidOleVariantTypeException(
                     "Session ID object is not a valid type and can not be converted to a session ID.");
             }
