@@ -1109,7 +1109,11 @@ namespace TorroTo.Emulation.Hllapi
 
             // create and populate script file
             ScriptInfo si = new ScriptInfo(filepath, _hostname, _id, _port, _termType, _luName);
-            WriteScriptFile(si);
+            if (!WriteScriptFile(si))
+            {
+                File.Delete(filepath);
+                return StatusCode.StartProcessError;
+            }
 
             string args = string.Format("-s{0}", filepath);
 
@@ -1119,6 +1123,7 @@ namespace TorroTo.Emulation.Hllapi
             p.StartInfo = psi;
             if (!p.Start())
             {
+                File.Delete(filepath);
                 return StatusCode.StartProcessError;
             }
 
