@@ -1038,6 +1038,7 @@ namespace TorroTo.Emulation.Hllapi
             p.StartInfo = psi;
             if (!p.Start())
             {
+                p.Dispose();
                 return StatusCode.StartProcessError;
             }
 
@@ -1049,10 +1050,12 @@ namespace TorroTo.Emulation.Hllapi
                 // This throws if the name is already mapped. The process is left running in that
                 // case.
                 mapping.Add(_sessionName, p.MainWindowHandle);
+                p.Dispose();
                 return StatusCode.Ok;
             }
             else
             {
+                p.Dispose();
                 return StatusCode.UnknownError;
             }
         }
@@ -1123,6 +1126,7 @@ namespace TorroTo.Emulation.Hllapi
             p.StartInfo = psi;
             if (!p.Start())
             {
+                p.Dispose();
                 File.Delete(filepath);
                 return StatusCode.StartProcessError;
             }
@@ -1138,11 +1142,13 @@ namespace TorroTo.Emulation.Hllapi
                 // as text.
                 mapping.Add(_id.ToString(), p.MainWindowHandle);
                 File.Delete(filepath);
+                p.Dispose();
                 return StatusCode.Ok;
             }
             else
             {
                 File.Delete(filepath);
+                p.Dispose();
                 return StatusCode.UnknownError;
             }
         }
