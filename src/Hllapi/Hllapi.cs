@@ -200,10 +200,9 @@ namespace TorroTo.Emulation.Hllapi
         /// <returns>Success or failure.</returns>
         internal StatusCode SetStatus(byte _id, WindowStatus _status)
         {
-            byte id = _id;
             // Window services must be connected for this session before WinStatus. The connection
             // is released again on every path past this point.
-            StatusCode sc = winHllapi.ConnectWindowServices(id);
+            StatusCode sc = winHllapi.ConnectWindowServices(_id);
             if (sc != StatusCode.Ok)
             {
                 return sc;
@@ -213,7 +212,7 @@ namespace TorroTo.Emulation.Hllapi
             // as byte pairs, and then the 32-bit Z order as two words, low word first. GetStatus
             // reads back the same offsets.
             byte[] fieldLengthArray = new byte[16];
-            fieldLengthArray[0] = id;
+            fieldLengthArray[0] = _id;
             fieldLengthArray[1] = ALMETRA_WINDOW_STATUS_SET;
             fieldLengthArray[2] = Utility.LowByte((ushort)_status.Status);
             fieldLengthArray[3] = Utility.HighByte((ushort)_status.Status);
@@ -235,7 +234,7 @@ namespace TorroTo.Emulation.Hllapi
 
             // Disconnecting before returning keeps window services from staying attached after a
             // failed WinStatus.
-            winHllapi.DisconnectWindowServices(id);
+            winHllapi.DisconnectWindowServices(_id);
             return sc;
         }
 
@@ -247,22 +246,21 @@ namespace TorroTo.Emulation.Hllapi
         /// <returns>Success or failure.</returns>
         internal StatusCode GetStatus(byte _id, ref WindowStatus _status)
         {
-            byte id = _id;
-            StatusCode sc = winHllapi.ConnectWindowServices(id);
+            StatusCode sc = winHllapi.ConnectWindowServices(_id);
             if (sc != StatusCode.Ok)
             {
                 return sc;
             }
 
             byte[] fieldLengthArray = new byte[16];
-            fieldLengthArray[0] = id;
+            fieldLengthArray[0] = _id;
             // Only the ID and the query code are filled in. Bytes 2 to 15 come back from
             // WinStatus.
             fieldLengthArray[1] = ALMETRA_WINDOW_STATUS_QUERY;
 
             sc = winHllapi.WinStatus(ref fieldLengthArray);
 
-            winHllapi.DisconnectWindowServices(id);
+            winHllapi.DisconnectWindowServices(_id);
             // _status is changed only on success. On failure the caller's values stay as they
             // were.
             if (sc == StatusCode.Ok)
@@ -288,8 +286,7 @@ namespace TorroTo.Emulation.Hllapi
         /// <returns>Success or failure.</returns>
         internal StatusCode SetWindowTitle(byte _id, string _title)
         {
-            byte id = _id;
-            StatusCode sc = winHllapi.ConnectWindowServices(id);
+            StatusCode sc = winHllapi.ConnectWindowServices(_id);
             if (sc != StatusCode.Ok)
             {
                 return sc;
@@ -300,7 +297,7 @@ namespace TorroTo.Emulation.Hllapi
             int len = _title.Length + 3;
 
             byte[] fieldLengthArray = new byte[len];
-            fieldLengthArray[0] = id;
+            fieldLengthArray[0] = _id;
             fieldLengthArray[1] = ALMETRA_CHANGE_PS_NAME_SET;
 
             // The buffer size assumes one byte per title character. A longer byte array would not
@@ -312,7 +309,7 @@ namespace TorroTo.Emulation.Hllapi
 
             sc = winHllapi.ChangePSName(fieldLengthArray, (ushort)len);
 
-            winHllapi.DisconnectWindowServices(id);
+            winHllapi.DisconnectWindowServices(_id);
             return sc;
         }
 
@@ -1269,7 +1266,7 @@ namespace TorroTo.Emulation.Hllapi
             ushort strLen = (ushort)_cb;
 
             StatusCode sc = winHllapi.SetSessionParms(array, ref strLen);
-            _cb = (int)strLen;
+            _cb = strLen;
 
             return sc;
         }
