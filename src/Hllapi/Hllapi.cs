@@ -103,10 +103,10 @@ namespace TorroTo.Emulation.Hllapi
             }
 
             // Do the wait
-            byte cRet;
+            byte sessionId;
             // The session arrives as a COM variant and must convert to a single byte ID before it
             // can go into the notification buffer.
-            if (!Utility.GetByte(_session, out cRet))
+            if (!Utility.GetByte(_session, out sessionId))
             {
                 winHllapi.RestoreOptions();
                 throw new InvalidOleVariantTypeException(
@@ -114,7 +114,7 @@ namespace TorroTo.Emulation.Hllapi
             }
 
             // Byte 0 is the session ID and byte 1 the 'B' notification option. The rest stay zero.
-            byte[] startOpts = { cRet, Convert.ToByte('B'), 0, 0, 0, 0, 0 };
+            byte[] startOpts = { sessionId, Convert.ToByte('B'), 0, 0, 0, 0, 0 };
             sc = winHllapi.StartHostNotification(ref startOpts, 256);
             // The option set above is undone on this failure path, so later calls do not inherit
             // IPAUSE.
@@ -211,26 +211,26 @@ namespace TorroTo.Emulation.Hllapi
             // The buffer layout is 16 bytes: ID, function, then the status, X, Y, Cx and Cy words
             // as byte pairs, and then the 32-bit Z order as two words, low word first. GetStatus
             // reads back the same offsets.
-            byte[] fieldLengthArray = new byte[16];
-            fieldLengthArray[0] = _id;
-            fieldLengthArray[1] = ALMETRA_WINDOW_STATUS_SET;
-            fieldLengthArray[2] = Utility.LowByte((ushort)_status.Status);
-            fieldLengthArray[3] = Utility.HighByte((ushort)_status.Status);
-            fieldLengthArray[4] = Utility.LowByte(_status.Coordinates.X);
-            fieldLengthArray[5] = Utility.HighByte(_status.Coordinates.X);
-            fieldLengthArray[6] = Utility.LowByte(_status.Coordinates.Y);
-            fieldLengthArray[7] = Utility.HighByte(_status.Coordinates.Y);
-            fieldLengthArray[8] = Utility.LowByte(_status.Coordinates.Cx);
-            fieldLengthArray[9] = Utility.HighByte(_status.Coordinates.Cx);
-            fieldLengthArray[10] = Utility.LowByte(_status.Coordinates.Cy);
-            fieldLengthArray[11] = Utility.HighByte(_status.Coordinates.Cy);
-            fieldLengthArray[12] = Utility.LowByte(Utility.LowWord((uint)_status.Order));
-            fieldLengthArray[13] = Utility.HighByte(Utility.LowWord((uint)_status.Order));
-            fieldLengthArray[14] = Utility.LowByte(Utility.HighWord((uint)_status.Order));
-            fieldLengthArray[15] = Utility.HighByte(Utility.HighWord((uint)_status.Order));
+            byte[] buffer = new byte[16];
+            buffer[0] = _id;
+            buffer[1] = ALMETRA_WINDOW_STATUS_SET;
+            buffer[2] = Utility.LowByte((ushort)_status.Status);
+            buffer[3] = Utility.HighByte((ushort)_status.Status);
+            buffer[4] = Utility.LowByte(_status.Coordinates.X);
+            buffer[5] = Utility.HighByte(_status.Coordinates.X);
+            buffer[6] = Utility.LowByte(_status.Coordinates.Y);
+            buffer[7] = Utility.HighByte(_status.Coordinates.Y);
+            buffer[8] = Utility.LowByte(_status.Coordinates.Cx);
+            buffer[9] = Utility.HighByte(_status.Coordinates.Cx);
+            buffer[10] = Utility.LowByte(_status.Coordinates.Cy);
+            buffer[11] = Utility.HighByte(_status.Coordinates.Cy);
+            buffer[12] = Utility.LowByte(Utility.LowWord((uint)_status.Order));
+            buffer[13] = Utility.HighByte(Utility.LowWord((uint)_status.Order));
+            buffer[14] = Utility.LowByte(Utility.HighWord((uint)_status.Order));
+            buffer[15] = Utility.HighByte(Utility.HighWord((uint)_status.Order));
 
             // The buffer is passed by ref because the same call also fills it on a query.
-            sc = winHllapi.WinStatus(ref fieldLengthArray);
+            sc = winHllapi.WinStatus(ref buffer);
 
             // Disconnecting before returning keeps window services from staying attached after a
             // failed WinStatus.
@@ -252,27 +252,27 @@ namespace TorroTo.Emulation.Hllapi
                 return sc;
             }
 
-            byte[] fieldLengthArray = new byte[16];
-            fieldLengthArray[0] = _id;
+            byte[] buffer = new byte[16];
+            buffer[0] = _id;
             // Only the ID and the query code are filled in. Bytes 2 to 15 come back from
             // WinStatus.
-            fieldLengthArray[1] = ALMETRA_WINDOW_STATUS_QUERY;
+            buffer[1] = ALMETRA_WINDOW_STATUS_QUERY;
 
-            sc = winHllapi.WinStatus(ref fieldLengthArray);
+            sc = winHllapi.WinStatus(ref buffer);
 
             winHllapi.DisconnectWindowServices(_id);
             // _status is changed only on success. On failure the caller's values stay as they
             // were.
             if (sc == StatusCode.Ok)
             {
-                _status.Status = (WinStat)Utility.MakeWord(fieldLengthArray[2], fieldLengthArray[3]);
-                _status.Coordinates.X = Utility.MakeWord(fieldLengthArray[4], fieldLengthArray[5]);
-                _status.Coordinates.Y = Utility.MakeWord(fieldLengthArray[6], fieldLengthArray[7]);
-                _status.Coordinates.Cx = Utility.MakeWord(fieldLengthArray[8], fieldLengthArray[9]);
-                _status.Coordinates.Cy = Utility.MakeWord(fieldLengthArray[10], fieldLengthArray[11]);
+                _status.Status = (WinStat)Utility.MakeWord(buffer[2], buffer[3]);
+                _status.Coordinates.X = Utility.MakeWord(buffer[4], buffer[5]);
+                _status.Coordinates.Y = Utility.MakeWord(buffer[6], buffer[7]);
+                _status.Coordinates.Cx = Utility.MakeWord(buffer[8], buffer[9]);
+                _status.Coordinates.Cy = Utility.MakeWord(buffer[10], buffer[11]);
                 _status.Order = (ZOrder)Utility.MakeLong(
-                    Utility.MakeWord(fieldLengthArray[12], fieldLengthArray[13]),
-                    Utility.MakeWord(fieldLengthArray[14], fieldLengthArray[15]));
+                    Utility.MakeWord(buffer[12], buffer[13]),
+                    Utility.MakeWord(buffer[14], buffer[15]));
             }
 
             return sc;
@@ -296,18 +296,18 @@ namespace TorroTo.Emulation.Hllapi
             // terminator. For "ABC" that is 6 bytes, with the text at offsets 2 to 4.
             int len = _title.Length + 3;
 
-            byte[] fieldLengthArray = new byte[len];
-            fieldLengthArray[0] = _id;
-            fieldLengthArray[1] = ALMETRA_CHANGE_PS_NAME_SET;
+            byte[] buffer = new byte[len];
+            buffer[0] = _id;
+            buffer[1] = ALMETRA_CHANGE_PS_NAME_SET;
 
             // The buffer size assumes one byte per title character. A longer byte array would not
             // fit and CopyTo would throw.
             byte[] f = Utility.StringToByteArray(_title);
-            f.CopyTo(fieldLengthArray, 2);
+            f.CopyTo(buffer, 2);
 
-            fieldLengthArray[len - 1] = 0;
+            buffer[len - 1] = 0;
 
-            sc = winHllapi.ChangePSName(fieldLengthArray, (ushort)len);
+            sc = winHllapi.ChangePSName(buffer, (ushort)len);
 
             winHllapi.DisconnectWindowServices(_id);
             return sc;
@@ -329,18 +329,18 @@ namespace TorroTo.Emulation.Hllapi
 
             // The 17-byte reply is the ID byte followed by four values at offsets 1, 5, 9 and 13.
             // Only the low two bytes of each are read.
-            byte[] fieldLengthArray = new byte[17];
-            fieldLengthArray[0] = _id;
+            byte[] buffer = new byte[17];
+            buffer[0] = _id;
 
-            sc = winHllapi.QueryWindowCoordinates(ref fieldLengthArray);
+            sc = winHllapi.QueryWindowCoordinates(ref buffer);
             if (sc == StatusCode.Ok)
             {
-                _wc.X = Utility.MakeWord(fieldLengthArray[1], fieldLengthArray[2]);
+                _wc.X = Utility.MakeWord(buffer[1], buffer[2]);
                 // The words are read in the order X, Cy, Cx, Y from these offsets. The Cx and Cy
                 // words read here are converted to sizes below.
-                _wc.Cy = Utility.MakeWord(fieldLengthArray[5], fieldLengthArray[6]);
-                _wc.Cx = Utility.MakeWord(fieldLengthArray[9], fieldLengthArray[10]);
-                _wc.Y = Utility.MakeWord(fieldLengthArray[13], fieldLengthArray[14]);
+                _wc.Cy = Utility.MakeWord(buffer[5], buffer[6]);
+                _wc.Cx = Utility.MakeWord(buffer[9], buffer[10]);
+                _wc.Y = Utility.MakeWord(buffer[13], buffer[14]);
 
                 // The raw Cx and Cy values are converted to width and height by subtracting X and
                 // Y. For X=100 and a raw value of 740, the width is 640. The ushort cast wraps if
@@ -366,25 +366,25 @@ namespace TorroTo.Emulation.Hllapi
                 return sc;
             }
 
-            byte[] fieldLengthArray = new byte[16];
-            fieldLengthArray[0] = _id;
-            fieldLengthArray[1] = ALMETRA_WINDOW_STATUS_SET;
-            fieldLengthArray[2] = Utility.LowByte(1);
-            fieldLengthArray[3] = Utility.HighByte(1);
-            fieldLengthArray[5] = Utility.HighByte(_wc.X);
-            fieldLengthArray[4] = Utility.LowByte(_wc.X);
-            fieldLengthArray[7] = Utility.HighByte(_wc.Y);
-            fieldLengthArray[6] = Utility.LowByte(_wc.Y);
-            fieldLengthArray[9] = Utility.HighByte(_wc.Cx);
-            fieldLengthArray[8] = Utility.LowByte(_wc.Cx);
-            fieldLengthArray[11] = Utility.HighByte(_wc.Cy);
-            fieldLengthArray[10] = Utility.LowByte(_wc.Cy);
-            fieldLengthArray[12] = 0;
-            fieldLengthArray[13] = 0;
-            fieldLengthArray[14] = 0;
-            fieldLengthArray[15] = 0;
+            byte[] buffer = new byte[16];
+            buffer[0] = _id;
+            buffer[1] = ALMETRA_WINDOW_STATUS_SET;
+            buffer[2] = Utility.LowByte(1);
+            buffer[3] = Utility.HighByte(1);
+            buffer[5] = Utility.HighByte(_wc.X);
+            buffer[4] = Utility.LowByte(_wc.X);
+            buffer[7] = Utility.HighByte(_wc.Y);
+            buffer[6] = Utility.LowByte(_wc.Y);
+            buffer[9] = Utility.HighByte(_wc.Cx);
+            buffer[8] = Utility.LowByte(_wc.Cx);
+            buffer[11] = Utility.HighByte(_wc.Cy);
+            buffer[10] = Utility.LowByte(_wc.Cy);
+            buffer[12] = 0;
+            buffer[13] = 0;
+            buffer[14] = 0;
+            buffer[15] = 0;
 
-            sc = winHllapi.WinStatus(ref fieldLengthArray);
+            sc = winHllapi.WinStatus(ref buffer);
 
             winHllapi.DisconnectWindowServices(_id);
             return sc;
@@ -1160,12 +1160,12 @@ namespace TorroTo.Emulation.Hllapi
             try
             {
                 // now, create our script
-                using (StreamWriter sr = new StreamWriter(_si.Filepath))
+                using (StreamWriter sw = new StreamWriter(_si.Filepath))
                 {
                     // The settings lines are written before the final connect line, so they are in
                     // place when the connection is made.
-                    sr.WriteLine("hllapisessionid {0}", _si.Id.ToString());
-                    sr.WriteLine("port {0}", _si.Port);
+                    sw.WriteLine("hllapisessionid {0}", _si.Id.ToString());
+                    sw.WriteLine("port {0}", _si.Port);
 
                     string term = _si.Termtype;
 
@@ -1173,18 +1173,18 @@ namespace TorroTo.Emulation.Hllapi
                     // the emulator defaults.
                     if (!string.IsNullOrEmpty(term) && term.Trim().Length > 0)
                     {
-                        sr.WriteLine("terminal {0}", term.Trim());
+                        sw.WriteLine("terminal {0}", term.Trim());
                     }
 
                     string lu = _si.Luname;
 
                     if (!string.IsNullOrEmpty(lu) && lu.Trim().Length > 0)
                     {
-                        sr.WriteLine("luname {0}", lu.Trim());
+                        sw.WriteLine("luname {0}", lu.Trim());
                     }
 
-                    sr.WriteLine("connect {0}", _si.Hostname.Trim());
-                    sr.Close();
+                    sw.WriteLine("connect {0}", _si.Hostname.Trim());
+                    sw.Close();
                 }
             }
             catch (Exception)
