@@ -8,9 +8,9 @@ using Xunit;
 namespace TorroTo.Emulation.Tests
 {
     /// <summary>
-    /// Each job through the main object, against the stand-in emulator on session A.
+    /// The main object and its parts, used against the stand-in emulator on session A.
     /// </summary>
-    public class JobTests : IDisposable
+    public class QWS3270Tests : IDisposable
     {
         /// <summary>
         /// Row 1 a protected field; row 3 two unprotected fields of 8, at columns 10 and 29.
@@ -21,7 +21,7 @@ namespace TorroTo.Emulation.Tests
         private readonly Emulator emulator = new Emulator('A', Logon, Ready);
         private readonly QWS3270 qws = new QWS3270();
 
-        public JobTests()
+        public QWS3270Tests()
         {
             Assert.Equal(StatusCode.Ok, qws.Session.Connect("A"));
         }
